@@ -355,7 +355,7 @@ public class Player : MonoBehaviour
                         {
                             // get player position
                             Vector2 pos = JsonUtility.FromJson<Vector2>(player.Child("position").GetRawJsonValue());
-                            Quaternion rot = JsonUtility.FromJson<Quaternion>(player.Child("rotation").GetRawJsonValue());
+                            Quaternion rot = Quaternion.Euler(JsonUtility.FromJson<Vector3>(player.Child("rotation").GetRawJsonValue()));
                             string gun = player.Child("currentGun").GetRawJsonValue().Replace('"', '|');
 
                             this._bluePlayers.Add(player.Key);
@@ -385,7 +385,7 @@ public class Player : MonoBehaviour
                     }
                     foreach (string key in this.otherPlayers.Keys)
                     {
-                        if (!this._bluePlayers.Contains(key))
+                        if (!this._bluePlayers.Contains(key) && !this._redPlayers.Contains(key))
                         {
                             Destroy(this.otherPlayers[key]);
                             this.otherPlayers.Remove(key);
@@ -415,7 +415,7 @@ public class Player : MonoBehaviour
                         {
                             // get player position
                             Vector2 pos = JsonUtility.FromJson<Vector2>(player.Child("position").GetRawJsonValue());
-                            Quaternion rot = JsonUtility.FromJson<Quaternion>(player.Child("rotation").GetRawJsonValue());
+                            Quaternion rot = Quaternion.Euler(JsonUtility.FromJson<Vector3>(player.Child("rotation").GetRawJsonValue()));
                             string gun = player.Child("currentGun").GetRawJsonValue().Replace('"', '|');
 
                             this._redPlayers.Add(player.Key);
@@ -445,7 +445,7 @@ public class Player : MonoBehaviour
                     }
                     foreach (string key in this.otherPlayers.Keys)
                     {
-                        if (!this._bluePlayers.Contains(key))
+                        if (!this._bluePlayers.Contains(key) && !this._redPlayers.Contains(key))
                         {
                             Destroy(this.otherPlayers[key]);
                             this.otherPlayers.Remove(key);
@@ -556,7 +556,7 @@ public class Player : MonoBehaviour
 
     public IEnumerator _doDamage(string key, string team, float damage, GameObject otherPlayer)
     {
-        UnityWebRequest www = UnityWebRequest.Post("https://gameapi.example/send_command", "");
+        UnityWebRequest www = UnityWebRequest.Post(this.apiUrl, "");
         www.SetRequestHeader("command", "DAMAGE");
         www.SetRequestHeader("key", key);
         www.SetRequestHeader("team", team);
@@ -607,6 +607,9 @@ public class Player : MonoBehaviour
 
     public GameObject killBannerPopup;
     TextMeshProUGUI killBannerText;
+
+    // Address of the game API's send_command.
+    public string apiUrl = "https://gameapi.example/send_command";
 
     IEnumerator _UpdateGamePhase(string phase, float time = 10)
     {
