@@ -26,7 +26,8 @@ new Thread(() =>
 }) { IsBackground = true }.Start();
 
 Stopwatch clock = Stopwatch.StartNew();
-int waitUntil = 0;
+// Commands wait for the first frames, in which the menu loads and lists the servers.
+int waitUntil = 10;
 bool quit = false;
 while (!quit && !(commands.IsCompleted && Engine.frameCount >= waitUntil))
 {

@@ -106,8 +106,8 @@ namespace UnityEngine
     public static class Input
     {
         internal static Dictionary<KeyCode, int> held = new Dictionary<KeyCode, int>();
-        public static Vector3 mousePosition { get; internal set; } = centre;
         internal static readonly Vector3 centre = new Vector3(Engine.screenWidth / 2f, Engine.screenHeight / 2f, 0);
+        public static Vector3 mousePosition { get; internal set; } = centre;
         public static bool GetKey(KeyCode key) => held.ContainsKey(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     }
