@@ -52,7 +52,7 @@ while (!quit && !(commands.IsCompleted && Engine.frameCount >= waitUntil))
                 default: Console.WriteLine("commands: frames N, hold KEY N, mouse X Y, press NAME [I], set PATH JSON, db [PATH], show, quit"); break;
             }
         }
-        catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is System.Text.Json.JsonException)
+        catch (Exception e)
         {
             Console.WriteLine("bad command: " + line + " (" + e.Message + ")");
         }
