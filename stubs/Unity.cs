@@ -170,7 +170,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => Tree().Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
         internal IEnumerable<GameObject> Tree() => new[] { this }.Concat(transform.children.SelectMany(c => c.gameObject.Tree()));
-        public static GameObject Find(string name) => Engine.scene.FirstOrDefault(o => !o.destroyed && o.name == name && o.activeInHierarchy);
+        public static GameObject Find(string name) => Engine.scene.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
     }
 
     public class Component : Object
@@ -234,7 +234,7 @@ namespace UnityEngine
     public class Camera : Component
     {
         public float orthographicSize = 5;
-        public static Camera main => Engine.scene.Where(o => !o.destroyed && o.tag == "MainCamera" && o.activeInHierarchy)
+        public static Camera main => Engine.scene.Where(o => o.tag == "MainCamera" && o.activeInHierarchy)
             .Select(o => o.GetComponent<Camera>()).FirstOrDefault(c => c is not null);
         // World units around the camera's position map to pixels around the screen's centre.
         public Vector3 WorldToScreenPoint(Vector3 p)
@@ -374,7 +374,7 @@ namespace UnityEngine
         public static void Hold(KeyCode key, int frames) => Input.held[key] = frames;
         public static void SetMouse(float x, float y) => Input.mousePosition = new Vector3(x, y, 0);
 
-        public static IEnumerable<GameObject> Objects => scene.Where(o => !o.destroyed && o.activeInHierarchy).ToList();
+        public static IEnumerable<GameObject> Objects => scene.Where(o => o.activeInHierarchy).ToList();
 
         public static bool Click(string name, int index = 0)
         {

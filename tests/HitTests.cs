@@ -14,8 +14,7 @@ public class HitTests
         Player player = Game.Join();
         Engine.SetMouse(960, 900);
         Game.Frames(1);
-        Engine.Hold(KeyCode.Mouse0, 1);
-        Game.Frames(2);
+        Game.Hold(KeyCode.Mouse0, 1);
         return player;
     }
 
@@ -53,8 +52,7 @@ public class HitTests
         Game.Join();
         Engine.SetMouse(1500, 540);
         Game.Frames(1);
-        Engine.Hold(KeyCode.Mouse0, 1);
-        Game.Frames(2);
+        Game.Hold(KeyCode.Mouse0, 1);
         GameObject bullet = Game.Named("PistolBullet(Clone)").Single();
         Game.Frames(60);
         Assert.True(bullet == null);
