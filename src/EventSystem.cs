@@ -141,6 +141,8 @@ public class EventSystem : MonoBehaviour
                             servers.Child(pos.ToString()).Child("players").Child("red").Child(key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player{name="Player", position=new Vector2(0, 0), health=100, currentGun="pistol", rotation = new Vector3(0, 0, 0), dead = false}));
                             team = "red";
                         }
+                        // Kept so OnApplicationQuit can remove this player's record, even before the map has loaded.
+                        playerRef = servers.Child(pos.ToString()).Child("players").Child(this.team).Child(key);
                         player = GameObject.Find("Player");
                         try {
                             // The player is looked up again once the map has loaded, because the
@@ -165,9 +167,6 @@ public class EventSystem : MonoBehaviour
                                 player.GetComponent<global::Player>().playerRef = servers.Child(pos.ToString()).Child("players").Child(this.team).Child(key);
                                 player.GetComponent<global::Player>().bluePlayersRef = servers.Child(pos.ToString()).Child("players").Child("blue");
                                 player.GetComponent<global::Player>().redPlayersRef = servers.Child(pos.ToString()).Child("players").Child("red");
-                            
-                                // Kept so OnApplicationQuit can remove this player's record.
-                                playerRef = servers.Child(pos.ToString()).Child("players").Child(this.team).Child(key);
                         }};
                         } catch (System.Exception) {
 

@@ -329,6 +329,7 @@ public class Player : MonoBehaviour
                                 {
                                     Instantiate(rifleBullet, pos, Quaternion.Euler(rot));
                                 }
+                                this.bulletKeys.Add(player.Key);
                             }
                         }
                     }
@@ -383,7 +384,7 @@ public class Player : MonoBehaviour
                             }
                         }
                     }
-                    foreach (string key in this.otherPlayers.Keys)
+                    foreach (string key in this.otherPlayers.Keys.ToList())
                     {
                         if (!this._bluePlayers.Contains(key) && !this._redPlayers.Contains(key))
                         {
@@ -443,7 +444,7 @@ public class Player : MonoBehaviour
                             }
                         }
                     }
-                    foreach (string key in this.otherPlayers.Keys)
+                    foreach (string key in this.otherPlayers.Keys.ToList())
                     {
                         if (!this._bluePlayers.Contains(key) && !this._redPlayers.Contains(key))
                         {
@@ -528,6 +529,7 @@ public class Player : MonoBehaviour
             else
             {
                 this.gameObject.GetComponent<Rigidbody2D>().simulated = true;
+                this._player.GetComponent<SpriteRenderer>().sprite = this.gunModels[this.currentGun + "/" + this.team];
                 this.hidden = false;
             }
 
@@ -556,7 +558,7 @@ public class Player : MonoBehaviour
 
     public IEnumerator _doDamage(string key, string team, float damage, GameObject otherPlayer)
     {
-        UnityWebRequest www = UnityWebRequest.Post(this.apiUrl, "");
+        using UnityWebRequest www = UnityWebRequest.Post(this.apiUrl, "");
         www.SetRequestHeader("command", "DAMAGE");
         www.SetRequestHeader("key", key);
         www.SetRequestHeader("team", team);
@@ -673,6 +675,15 @@ public class Player : MonoBehaviour
                     }
 
                 }
+
+                if (this.phase == "end")
+                {
+                    if (this.time <= 0)
+                    {
+                        this.time = 20;
+                        this.phase = "buy";
+                    }
+                }
             }
             else
             {
@@ -767,6 +778,7 @@ public class Player : MonoBehaviour
 
     void Start()
     {
+        cam = Camera.main;
         for (int i = 0; i < this.transform.childCount; i++)
         {
             GameObject child = this.transform.GetChild(i).gameObject;
@@ -800,13 +812,15 @@ public class Player : MonoBehaviour
 
         this.Pistol = new Gun("pistol", "secondary", 0, 10, 2, 2, 10, 10, 7, 30, 0.5f, pistolBullet);
         this.Rifle = new Gun("rifle", "primary", 2700, 20, 7, 4, 20, 10, 30, 90, 1f, rifleBullet);
-        cam = Camera.main;
         this.addGun(Pistol);
         this.addGun(Rifle);
         StartCoroutine(loadGame());
         buyMenu.SetActive(false);
         this.cash = 8000;
-        this._player.GetComponent<SpriteRenderer>().sprite = this.gunModels["pistol/" + this.team];
+        if (this._player != null)
+        {
+            this._player.GetComponent<SpriteRenderer>().sprite = this.gunModels["pistol/" + this.team];
+        }
     }
     public Gun Pistol;
     public Gun Rifle;

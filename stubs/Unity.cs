@@ -542,7 +542,7 @@ namespace UnityEngine.Networking
     using System.Net.Http;
 
     /// <summary>A real HTTP request, sent through HttpClient.</summary>
-    public class UnityWebRequest
+    public class UnityWebRequest : System.IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError }
         static readonly HttpClient client = new HttpClient();
@@ -576,6 +576,8 @@ namespace UnityEngine.Networking
         }
 
         public string GetResponseHeader(string name) => response != null && response.Headers.TryGetValues(name, out var values) ? string.Join(",", values) : null;
+
+        public void Dispose() { request.Dispose(); response?.Dispose(); }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { }

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class MatchTests
@@ -159,6 +161,24 @@ public class MatchTests
         Game.Frames(60 * 40);
         Assert.Equal(("end", true), (player.phase, player.canBuy));
         Assert.True(player.barriers.All(b => !b.activeSelf));
+        Game.Frames(60 * 5);
+        Assert.Equal("buy", player.phase);
+        Assert.True(player.time > 15);
+        Assert.True(player.barriers.All(b => b.activeSelf));
+    }
+
+    [Fact]
+    public void MapWithAModelChildStartsBeforeTheJoin()
+    {
+        StringWriter log = Game.Start();
+        Engine.RegisterScene("de_devtest", () =>
+        {
+            Scenes.DevTest(Game.api);
+            new GameObject("Model").transform.parent = GameObject.Find("Player").transform;
+        });
+        SceneManager.LoadSceneAsync("de_devtest");
+        Game.Frames(10);
+        Assert.DoesNotContain("Exception", log.ToString());
     }
 
     [Fact]
@@ -210,8 +230,8 @@ public class MatchTests
         Game.Start();
         Game.Join();
         Game.Set("servers/0/bullets/-Other1", "{\"position\":{\"x\":13,\"y\":15,\"z\":0},\"rotation\":{\"x\":0,\"y\":0,\"z\":90},\"gun\":\"rifle\"}");
-        Game.Frames(4);
-        GameObject bullet = Game.Named("RifleBullet(Clone)").First();
+        Game.Frames(10);
+        GameObject bullet = Assert.Single(Game.Named("RifleBullet(Clone)"));
         Assert.Equal(new Vector3(13, 15, 0), bullet.transform.position);
         Assert.Equal(90, bullet.transform.eulerAngles.z, 3);
     }
@@ -232,6 +252,7 @@ public class MatchTests
         Assert.Equal(("7|30", 9.9f), (Game.Text("Ammo"), player.transform.position.y));
         Game.Set("servers/0/players/red/" + player.key + "/dead", "false");
         Game.Frames(10);
+        Assert.Equal("redPistol", Sprite(Model(player)));
         Game.Hold(KeyCode.W, 30);
         Assert.True(player.transform.position.y > 10);
     }
