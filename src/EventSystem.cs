@@ -127,16 +127,10 @@ public class EventSystem : MonoBehaviour
                         // Ties go to red: with 2 red and 2 blue the player joins red, with 3 red
                         // and 2 blue the player joins blue.
                         if (this.redTeamPlayers > this.blueTeamPlayers) {
-                            Dictionary<string, float> kek = new Dictionary<string, float>();
-                            kek["x"] = 0;
-                            kek["y"] = 0;
                             Debug.Log(JsonUtility.ToJson(new Player{name = "Player", position=new Vector2(0, 0)}));
                             servers.Child(pos.ToString()).Child("players").Child("blue").Child(key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player{name="Player", position=new Vector2(0, 0), health=100, currentGun="pistol", rotation = new Vector3(0, 0, 0), dead = false}));
                             team = "blue";
                         } else {
-                            Dictionary<string, float> kek = new Dictionary<string, float>();
-                            kek["x"] = 0;
-                            kek["y"] = 0;
                             Debug.Log(JsonUtility.ToJson(new Player{name = "Player", position=new Vector2(0, 0)}));
                             servers.Child(pos.ToString()).Child("players").Child("red").Child(key).SetRawJsonValueAsync(JsonUtility.ToJson(new Player{name="Player", position=new Vector2(0, 0), health=100, currentGun="pistol", rotation = new Vector3(0, 0, 0), dead = false}));
                             team = "red";
