@@ -312,13 +312,13 @@ public class Player : MonoBehaviour
                     if (task.IsCompletedSuccessfully)
                     {
                         DataSnapshot snapshot = task.Result;
-                        foreach (DataSnapshot player in snapshot.Children)
+                        foreach (DataSnapshot bullet in snapshot.Children)
                         {
-                            if (player.Key != this.key && !this.bulletKeys.Contains(player.Key))
+                            if (bullet.Key != this.key && !this.bulletKeys.Contains(bullet.Key))
                             {
-                                Vector3 pos = JsonUtility.FromJson<Vector3>(player.Child("position").GetRawJsonValue());
-                                Vector3 rot = JsonUtility.FromJson<Vector3>(player.Child("rotation").GetRawJsonValue());
-                                string gun = player.Child("gun").GetRawJsonValue().Replace('"', '|');
+                                Vector3 pos = JsonUtility.FromJson<Vector3>(bullet.Child("position").GetRawJsonValue());
+                                Vector3 rot = JsonUtility.FromJson<Vector3>(bullet.Child("rotation").GetRawJsonValue());
+                                string gun = bullet.Child("gun").GetRawJsonValue().Replace('"', '|');
 
                                 // create bullets here.
                                 if (gun == "|pistol|")
@@ -329,7 +329,7 @@ public class Player : MonoBehaviour
                                 {
                                     Instantiate(rifleBullet, pos, Quaternion.Euler(rot));
                                 }
-                                this.bulletKeys.Add(player.Key);
+                                this.bulletKeys.Add(bullet.Key);
                             }
                         }
                     }
