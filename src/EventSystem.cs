@@ -198,7 +198,7 @@ public class EventSystem : MonoBehaviour
             
             int count = 0;
             foreach (var server in serverData.Children) {
-                Server serverData2 = JsonUtility.FromJson<Server>(server.GetRawJsonValue());
+                Server serverInfo = JsonUtility.FromJson<Server>(server.GetRawJsonValue());
                 GameObject serverRow = Instantiate(serverRowPrefab, new Vector3(0, 0, 0), Quaternion.identity);
                 serverRow.transform.parent = serverScrollViewContent.transform;
                 
@@ -207,14 +207,14 @@ public class EventSystem : MonoBehaviour
                 serverRow.transform.position = new Vector3(580, 550 + count * 75, 0);
                 foreach(Transform child in serverRow.GetComponentsInChildren<Transform>()) {
                     if (child.name == "ServerName") {
-                        child.GetComponent<TextMeshProUGUI>().text = serverData2.name;
+                        child.GetComponent<TextMeshProUGUI>().text = serverInfo.name;
                     }
                     if (child.name == "Join") {
                         // Copied so each button's closure keeps its own index instead of the loop
                         // counter's final value.
                         int pos = count;
                         child.GetComponent<Button>().onClick.AddListener(() => {
-                            this.Join(serverData2, pos);
+                            this.Join(serverInfo, pos);
                         });
                     }
                 }
